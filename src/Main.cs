@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Linq;
 using LormeDor.Front.Plugin.LogusDiscount.CardReader;
-using LormeDor.Front.Plugin.LogusDiscount.Constants;
-using LormeDor.Front.Plugin.LogusDiscount.Extentions;
 using LormeDor.Front.Plugin.LogusDiscount.OrderHandler;
 using LormeDor.Front.Plugin.LogusDiscount.Processors;
 using LormeDor.Front.Plugin.LogusDiscount.WebApi;
