@@ -185,8 +185,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
         }
 
         /// <summary>
-        /// Returns true only on HTTP 200. On a non-200 status or an exception, the request is
-        /// queued when needCache is true, but a failed token acquisition returns without queuing.
+        /// Returns true only on HTTP 200. On a non-200 status, a failed token acquisition or an
+        /// exception, the request is queued when needCache is true.
         /// </summary>
         private bool InnerCreateLogusOrderRequest(LogusOrder logusOrder, string requestUrl, bool needCache = true)
         {
@@ -196,7 +196,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
 
                 if (!AcquireToken())
                 {
-                    return false;
+                    throw new Exception("Failed to acquire Logus token.");
                 }
 
                 var content = JsonConvert.SerializeObject(logusOrder);
