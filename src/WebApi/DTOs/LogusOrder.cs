@@ -46,6 +46,9 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.DTOs
         [JsonProperty("quantity")]
         public decimal Quantity { get; set; }
 
+        [JsonConstructor]
+        private Item() { }
+
         /// <summary>
         /// Builds a line from a product item. Any exception is logged and swallowed, so the Item
         /// can be returned with unset fields, such as null strings or a DateTime.MinValue date.
@@ -130,6 +133,9 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.DTOs
         public string Type { get; set; }
         [JsonProperty("amount")]
         public decimal Amount { get; set; }
+
+        [JsonConstructor]
+        private Payment() { }
 
         /// <summary>
         /// Any exception is logged and swallowed, which can leave Amount at 0. InnerBuildPayments
@@ -221,6 +227,9 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.DTOs
         public string MarketGeoCode { get; internal set; }
         [JsonProperty("market_open_code")]
         public string MarketOpenCode { get; internal set; }
+
+        [JsonConstructor]
+        private LogusOrder() { }
 
         /// <summary>
         /// Card number and customer id come from the order's cache entry. Other values come from
