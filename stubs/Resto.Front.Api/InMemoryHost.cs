@@ -68,12 +68,12 @@ namespace Resto.Front.Api
 
         public void SubmitChanges(ICredentials credentials, IEditSession editSession)
         {
-            var changes = ((EditSession)editSession).Changes;
-            foreach (var change in changes)
+            var session = (EditSession)editSession;
+            foreach (var change in session.Changes)
             {
                 change();
             }
-            foreach (var order in ((EditSession)editSession).Orders.Distinct())
+            foreach (var order in session.Orders.Distinct())
             {
                 ChangeOrder(order);
             }
