@@ -49,7 +49,6 @@ namespace Stubs
 
         public void Session(string dataFolder, TextReader input, TextWriter output)
         {
-            output = TextWriter.Synchronized(output);
             Directory.CreateDirectory(dataFolder);
             var host = new InMemoryHost(dataFolder, input, output);
             var settings = new JsonSerializerSettings
@@ -64,30 +63,30 @@ namespace Stubs
             PluginContext.Host = host;
 
             var plugin = new LogusPlugin();
-            PrintRegistrations(host, output, "started");
+            PrintRegistrations(host, "started");
             string line;
             while (!host.ShutdownRequested && (line = input.ReadLine()) != null && line.Trim() != "quit")
             {
                 try
                 {
-                    Execute(host, line.Trim().Split(' '), output);
+                    Execute(host, line.Trim().Split(' '));
                 }
                 catch (Exception e)
                 {
-                    output.WriteLine($"[host] {e.Message}");
+                    host.Print("host", e.Message);
                 }
             }
             plugin.Dispose();
-            PrintRegistrations(host, output, "disposed");
+            PrintRegistrations(host, "disposed");
         }
 
-        private static void PrintRegistrations(InMemoryHost host, TextWriter output, string state)
+        private static void PrintRegistrations(InMemoryHost host, string state)
         {
-            output.WriteLine($"[host] plug-in {state}; registered: {host.Buttons.Count} buttons, " +
+            host.Print("host", $"plug-in {state}; registered: {host.Buttons.Count} buttons, " +
                              $"{host.ChequeTaskProcessors.Count} cheque task processors, order subscriptions: {host.HasOrderSubscriptions}");
         }
 
-        private static void Execute(InMemoryHost host, string[] command, TextWriter output)
+        private static void Execute(InMemoryHost host, string[] command)
         {
             if (command[0] == string.Empty)
             {
@@ -96,14 +95,14 @@ namespace Stubs
             var order = host.Orders.FirstOrDefault(o => command.Length > 1 && o.Number.ToString() == command[1]);
             if (order == null)
             {
-                output.WriteLine("[host] commands: show N, button N, remove N, close N, refund N, quit; orders: " +
+                host.Print("host", "commands: show N, button N, remove N, close N, refund N, quit; orders: " +
                                  string.Join(", ", host.Orders.Select(o => o.Number)));
                 return;
             }
             switch (command[0])
             {
                 case "show":
-                    output.WriteLine($"[host] order {order.Number} ({order.Id}): {order.Status}; discounts: " +
+                    host.Print("host", $"order {order.Number} ({order.Id}): {order.Status}; discounts: " +
                                      string.Join(", ", order.Discounts.Select(d => d.DiscountType.Name)));
                     break;
                 case "button":
@@ -127,7 +126,7 @@ namespace Stubs
                     }
                     break;
                 default:
-                    output.WriteLine($"[host] unknown command '{command[0]}'");
+                    host.Print("host", $"unknown command '{command[0]}'");
                     break;
             }
         }

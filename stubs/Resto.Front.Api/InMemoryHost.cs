@@ -116,7 +116,7 @@ namespace Resto.Front.Api
             }
         }
 
-        private void Print(string kind, string message) => _output.WriteLine($"[{kind}] {message}");
+        public void Print(string kind, string message) => _output.WriteLine($"[{kind}] {message}");
 
         private class Credentials : ICredentials
         {
