@@ -197,7 +197,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount
             PluginContext.Log.Info($"{GetTabForString(1)}Plugin configurations:");
             foreach (var info in typeof(PluginConfiguration).GetProperties())
             {
-                PluginContext.Log.Info($"{GetTabForString(2)}{info.Name}: {info.GetValue(PluginConfiguration)}");
+                var value = info.Name == nameof(PluginConfiguration.LogusPasswd) ? "******" : info.GetValue(PluginConfiguration);
+                PluginContext.Log.Info($"{GetTabForString(2)}{info.Name}: {value}");
             }
         }
 

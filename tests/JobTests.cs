@@ -53,6 +53,7 @@ namespace LogusDiscount.Tests
 
                 Assert.Equal(9, output.Split('\n').Count(l => l.StartsWith("[log INFO] \t\t")));
                 Assert.Contains("LogusServerUrl: http://127.0.0.1:5080/", output);
+                Assert.DoesNotContain("front-secret", output);
                 Assert.Contains("Authorize result: OK", output);
                 Assert.Contains("[host] plug-in started; registered: 1 buttons, 1 cheque task processors, order subscriptions: True", output);
                 Assert.Contains("[host] plug-in disposed; registered: 0 buttons, 0 cheque task processors, order subscriptions: False", output);
