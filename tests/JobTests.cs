@@ -110,10 +110,13 @@ namespace LogusDiscount.Tests
         [Fact]
         public void ClosingATrackedOrderSendsIt()
         {
-            using (var server = new LogusServer(5080, TextWriter.Null))
+            var received = new StringWriter();
+            using (var server = new LogusServer(5080, received))
             {
                 var folder = MappedFolder();
                 Session(folder, "button 1", "number 1001", "close 1");
+
+                Assert.Contains("POST http://127.0.0.1:5080/api/orders", received.ToString());
 
                 var sent = server.Orders[$"REST01/{Order1}"];
                 Assert.Equal(("Compl", "1001", 501), ((string)sent["status"], (string)sent["card_no"], (int)sent["customer_id"]));

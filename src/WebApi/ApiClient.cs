@@ -220,7 +220,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
 
                 httpRequestMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", $"{_apiToken}");
                 httpRequestMessage.Headers.Add("Accept", "text/json");
-                httpRequestMessage.Headers.Add("Host", "203.0.113.10:2015");
+                httpRequestMessage.Headers.Add("Host", new Uri(requestUrl).Authority);
 
                 var taskResult = _client.SendAsync(httpRequestMessage).Result;
                 var jsonResult = taskResult.Content.ReadAsStringAsync().Result;

@@ -83,7 +83,7 @@ namespace Stubs
             var request = context.Request;
             var path = request.Url.AbsolutePath;
             var body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
-            _output.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery}");
+            _output.WriteLine($"{request.HttpMethod} {request.Url}");
 
             if (request.HttpMethod == "POST" && path == "/api/auth/token")
             {
