@@ -2,7 +2,7 @@ using LormeDor.Front.Plugin.LogusDiscount;
 using LormeDor.Front.Plugin.LogusDiscount.DTOs;
 using Resto.Front.Api;
 using System;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Threading.Tasks;
 
 namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.Helper
@@ -14,9 +14,9 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.Helper
     {
         /// <summary>
         /// Holds failed requests until the background loop resends them. Enqueue is called from
-        /// other threads while the loop dequeues, and Queue&lt;T&gt; is not synchronized.
+        /// other threads while the loop dequeues, so the queue is a ConcurrentQueue&lt;T&gt;.
         /// </summary>
-        private Queue<RequestQueue> _queue { get; set; }
+        private ConcurrentQueue<RequestQueue> _queue { get; set; }
 
         public void Enqueue(RequestQueue request)
         {
@@ -26,7 +26,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.Helper
         // инициализация очереди 
         public ApiRequestQueue()
         {
-            _queue = new Queue<RequestQueue>();
+            _queue = new ConcurrentQueue<RequestQueue>();
             StartProcessing();
         }
 
@@ -52,7 +52,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.Helper
 
                     for (int i = 0; i < _queueCount; i++)
                     {
-                        var request = _queue.Dequeue();
+                        _queue.TryDequeue(out var request);
                         try
                         {
                             if (!TrySendRequest(request))
