@@ -123,9 +123,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount
             }
             else
             {
-                // Nothing returns after this shutdown, so the mapping checks below still run after
-                // a failed authorization.
                 ShutdownPlugin("Плагин был отключен.");
+                return;
             }
 
             // An empty mapping file gets a placeholder entry that maps to Guid.Empty, giving the
