@@ -17,8 +17,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
         private readonly HttpClient _client;
 
         private readonly string _tokenUrl = LogusPlugin.PluginConfiguration.LogusServerUrl + "api/auth/token";
-        private readonly string _cardInstance = LogusPlugin.PluginConfiguration.LogusServerUrl + "api/cards?";
-        private readonly string _createLogusOrder = LogusPlugin.PluginConfiguration.LogusServerUrl + "api/orders";
+        private readonly string _cardInstanceUrl = LogusPlugin.PluginConfiguration.LogusServerUrl + "api/cards?";
+        private readonly string _createLogusOrderUrl = LogusPlugin.PluginConfiguration.LogusServerUrl + "api/orders";
 
         public ApiClient()
         {
@@ -46,7 +46,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
 
         public void CreateLogusOrder(LogusOrder logusOrder)
         {
-            InnerCreateLogusOrderRequest(logusOrder, _createLogusOrder);
+            InnerCreateLogusOrderRequest(logusOrder, _createLogusOrderUrl);
         }
 
         public void RefundLogusOrder(LogusOrder logusOrder)
@@ -131,7 +131,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                 var httpRequestMessage = new HttpRequestMessage
                 {
                     Method = HttpMethod.Get,
-                    RequestUri = new Uri(_cardInstance + (string.IsNullOrEmpty(cardNo) ? "" : $"card_no={cardNo}&limit=1"))
+                    RequestUri = new Uri(_cardInstanceUrl + (string.IsNullOrEmpty(cardNo) ? "" : $"card_no={cardNo}&limit=1"))
                 };
                 httpRequestMessage.Headers.Add("Authorization", $"Bearer {_apiToken}");
 
@@ -171,13 +171,13 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                 }
                 else
                 {
-                    PluginContext.Log.Error($"Failed requesting Logus Card Instance:\n URI - {_cardInstance}card_no={cardNo}&limit=1\n Content - {cardNo}" +
+                    PluginContext.Log.Error($"Failed requesting Logus Card Instance:\n URI - {_cardInstanceUrl}card_no={cardNo}&limit=1\n Content - {cardNo}" +
                         $"\nStatusCode - {taskResult.StatusCode}\nResponse - {jsonResult}");
                 }
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"Got error, requesting Logus Card Instance:\n URI - {_cardInstance}card_no={cardNo}&limit=1\n Content - {cardNo}" +
+                PluginContext.Log.Error($"Got error, requesting Logus Card Instance:\n URI - {_cardInstanceUrl}card_no={cardNo}&limit=1\n Content - {cardNo}" +
                     $"\nMessage - {ex.Message}\nStackTrace - ", ex);
             }
 
@@ -202,7 +202,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                 var content = JsonConvert.SerializeObject(logusOrder);
                 // The byte count is taken from UTF-8 so that ContentLength matches the encoded
                 // body even when it contains non-ASCII text.
-                var content2 = System.Text.Encoding.UTF8.GetBytes(content);
+                var contentBytes = System.Text.Encoding.UTF8.GetBytes(content);
 
                 var httpRequestMessage = new HttpRequestMessage
                 {
@@ -213,7 +213,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                         Headers =
                         {
                             ContentType = new MediaTypeHeaderValue("application/json-patch+json"),
-                            ContentLength = content2.Length
+                            ContentLength = contentBytes.Length
                         }
                     }
                 };
@@ -235,7 +235,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                 }
                 else
                 {
-                    PluginContext.Log.Error($"Failed requesting Logus create order:\n URI - {_createLogusOrder}\n Content - {JsonConvert.SerializeObject(logusOrder)}" +
+                    PluginContext.Log.Error($"Failed requesting Logus create order:\n URI - {_createLogusOrderUrl}\n Content - {JsonConvert.SerializeObject(logusOrder)}" +
                     $"\nStatusCode - {taskResult.StatusCode}\nResponse - {jsonResult}");
                     PluginContext.Operations.AddErrorMessage("Информация о заказе не была успешно отправлена и будет добавлена в очередь запросов.", "Logus", TimeSpan.FromSeconds(10));
                     if (needCache)
@@ -246,7 +246,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
             }
             catch (Exception ex)
             {
-                PluginContext.Log.Error($"Got error, requesting Logus create order:\n URI - {_createLogusOrder}\n Content - {JsonConvert.SerializeObject(logusOrder)}" +
+                PluginContext.Log.Error($"Got error, requesting Logus create order:\n URI - {_createLogusOrderUrl}\n Content - {JsonConvert.SerializeObject(logusOrder)}" +
                     $"\nMessage - {ex.Message}\n", ex);
                 PluginContext.Operations.AddErrorMessage("Информация о заказе не была успешно отправлена и будет добавлена в очередь запросов.", "Logus", TimeSpan.FromSeconds(10));
                 if (needCache)
