@@ -227,7 +227,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
 
                 if (taskResult.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    PluginContext.Log.Info($"Content - {JsonConvert.SerializeObject(logusOrder)}");
+                    PluginContext.Log.Info($"Content - {content}");
                     // This success line is written at Error level.
                     PluginContext.Log.Error($"Send order with card №'{logusOrder.CardNo}' status - OK");
                     PluginContext.Operations.AddNotificationMessage("Информация о заказе успешно отправлена.", "Logus", TimeSpan.FromSeconds(10));
@@ -235,7 +235,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi
                 }
                 else
                 {
-                    PluginContext.Log.Error($"Failed requesting Logus create order:\n URI - {_createLogusOrderUrl}\n Content - {JsonConvert.SerializeObject(logusOrder)}" +
+                    PluginContext.Log.Error($"Failed requesting Logus create order:\n URI - {_createLogusOrderUrl}\n Content - {content}" +
                     $"\nStatusCode - {taskResult.StatusCode}\nResponse - {jsonResult}");
                     PluginContext.Operations.AddErrorMessage("Информация о заказе не была успешно отправлена и будет добавлена в очередь запросов.", "Logus", TimeSpan.FromSeconds(10));
                     if (needCache)
