@@ -45,12 +45,12 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.Helper
                     // The count is taken once so each pass tries every waiting request at most
                     // once. Requests put back during the pass are not retried until the next
                     // minute.
-                    var _queueCount = _queue.Count;
+                    var queueCount = _queue.Count;
 
-                    if (_queueCount > 0)
-                        PluginContext.Log.Info($"Queue size: {_queueCount} items");
+                    if (queueCount > 0)
+                        PluginContext.Log.Info($"Queue size: {queueCount} items");
 
-                    for (int i = 0; i < _queueCount; i++)
+                    for (int i = 0; i < queueCount; i++)
                     {
                         _queue.TryDequeue(out var request);
                         try
