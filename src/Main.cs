@@ -248,10 +248,10 @@ namespace LormeDor.Front.Plugin.LogusDiscount
                 // a duplicate key when a second card is scanned on the same order.
                 if (OrdersInfo.ContainsKey(order.Id))
                 {
-                    OrdersInfo.TryGetValue(order.Id, out DTOs.LogusCache oldLogusCash);
+                    OrdersInfo.TryGetValue(order.Id, out DTOs.LogusCache oldLogusCache);
                     OrdersInfo.Remove(order.Id);
 
-                    var oldDiscountType = PluginContext.Operations.GetDiscountTypeById(oldLogusCash.DiscountId);
+                    var oldDiscountType = PluginContext.Operations.GetDiscountTypeById(oldLogusCache.DiscountId);
                     var oldDiscount = order.Discounts.Where(d => d.DiscountType.Equals(oldDiscountType) ||
                                                                     d.DiscountType.Id.Equals(oldDiscountType.Id))
                                                      .FirstOrDefault();
