@@ -286,7 +286,7 @@ namespace LormeDor.Front.Plugin.LogusDiscount
         {
             var dicountTypes = PluginContext.Operations.GetDiscountTypes().Where(d => d.IsActive == true);
             PluginContext.Log.Info("Avalible IIKO discounts:");
-            foreach(var dicountType in dicountTypes.Where(d => d.IsActive == true))
+            foreach(var dicountType in dicountTypes)
             {
                 PluginContext.Log.Info($"{dicountType.Name} - {dicountType.Id}");
             }
