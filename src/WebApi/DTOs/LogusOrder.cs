@@ -250,9 +250,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.DTOs
                 ExternalId = order.Id.ToString() ?? string.Empty;
 
                 Items = InnerBuildOrderItem(order) ?? new List<Item>();
-                // ToList never returns null, so the fallback after it has no effect. A null
-                // order.Payments would throw and be caught below.
-                Payments = InnerBuildPayments(order, order.Payments).ToList() ?? new List<Payment>();
+                // A null order.Payments would throw and be caught below.
+                Payments = InnerBuildPayments(order, order.Payments).ToList();
                 PosCode = LogusPlugin.PluginConfiguration.LogusPosCode ?? string.Empty;
                 ExtraFields = new List<ExtraField> { new ExtraField { Name = "waiter", Value = order.Waiter?.Name ?? string.Empty } };
 
