@@ -290,8 +290,8 @@ namespace LormeDor.Front.Plugin.LogusDiscount.WebApi.DTOs
 
             var items = new List<Item>();
 
-            items.AddRange(orderProductItems.Select((i => new Item(order, i))));
-            items.AddRange(orderServiceItems.Select((i => new Item(order, i))));
+            items.AddRange(orderProductItems.Select(i => new Item(order, i)));
+            items.AddRange(orderServiceItems.Select(i => new Item(order, i)));
 
             return items;
         }
